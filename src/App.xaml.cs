@@ -44,6 +44,10 @@ namespace CalvoNo
                 Shutdown(1);
             };
 
+            // server= из settings.ini — адрес сервера лицензий для окна и --license-test
+            var server = Settings.Load().Server;
+            if (server != "") Licensing.License.ServerUrl = server;
+
             // Автоскриншот всех экранов (тестовый режим, без auto-run)
             if (e.Args.Contains("--ui-test"))
             {
