@@ -65,7 +65,7 @@ namespace CalvoNo
 
         private async void RefreshLicense()
         {
-            SetBusy("Проверка лицензии…");
+            SetBusy("Проверка…");
             _license = await Task.Run(() => Licensing.License.RefreshAsync());
             LicenseText.Text = Describe(_license);
             SetBusy(null);
@@ -129,7 +129,7 @@ namespace CalvoNo
         private async void Check_Click(object sender, RoutedEventArgs e)
         {
             CheckButton.IsEnabled = false;
-            SetBusy("Проверка связи…");
+            SetBusy("Проверка…");
             int n = await Connectivity.CountReachableAsync();
             CheckText.Text = "Отвечают " + n + " из " + Connectivity.Targets.Length;
             SetBusy(null);

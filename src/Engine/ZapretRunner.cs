@@ -21,7 +21,14 @@ namespace CalvoNo.Engine
             _engineDir = engineDir;
         }
 
-        public bool IsRunning => _process != null && !_process.HasExited;
+        public bool IsRunning
+        {
+            get
+            {
+                var p = _process;
+                return p != null && !p.HasExited;
+            }
+        }
 
         /// <summary>Перезапуск: прежний процесс останавливается перед новым.</summary>
         public void Start(Strategy s, RunOptions o)
@@ -39,37 +46,34 @@ namespace CalvoNo.Engine
 
         public void Stop()
         {
-            if (_process == null) return;
-            End(_process);
+            // Not disposed, so IsRunning on the UI thread may still read the process while a
+            // restart on another thread stops it.
+            var p = _process;
             _process = null;
+            if (p != null) End(p);
         }
 
         public static void KillEngineProcesses(string engineDir)
         {
             var exe = Path.GetFullPath(Path.Combine(engineDir, "bin", "winws2.exe"));
             foreach (var p in Process.GetProcessesByName("winws2"))
-            {
-                // Reading MainModule of a process of another user throws; such a process is skipped.
-                try
+                using (p)
                 {
-                    if (string.Equals(p.MainModule.FileName, exe, StringComparison.OrdinalIgnoreCase))
-                        End(p);
-                    else
-                        p.Dispose();
+                    // Reading MainModule of a process of another user throws; such a process is skipped.
+                    try
+                    {
+                        if (string.Equals(p.MainModule.FileName, exe, StringComparison.OrdinalIgnoreCase)) End(p);
+                    }
+                    catch { }
                 }
-                catch { p.Dispose(); }
-            }
         }
 
         private static void End(Process p)
         {
-            using (p)
-            {
-                if (p.HasExited) return;
-                p.Kill();
-                // Files stay locked until the process is gone.
-                p.WaitForExit(5000);
-            }
+            if (p.HasExited) return;
+            p.Kill();
+            // Files stay locked until the process is gone.
+            p.WaitForExit(5000);
         }
     }
 }
