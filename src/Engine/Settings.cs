@@ -107,9 +107,13 @@ namespace CalvoNo.Engine
             var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true };
             using (var p = Process.Start(psi))
             {
-                // Waits up to 10 seconds; only a failed /create throws, while a failed /delete is
-                // ignored.
-                p.WaitForExit(10000);
+                // Waits up to 10 seconds, then ends the tool, which counts as a failure; only a
+                // failed /create throws, while a failed /delete is ignored.
+                if (!p.WaitForExit(10000))
+                {
+                    p.Kill();
+                    p.WaitForExit();
+                }
                 if (p.ExitCode != 0 && args.StartsWith("/create"))
                     throw new InvalidOperationException("Не удалось включить автозапуск (schtasks " + p.ExitCode + ")");
             }
