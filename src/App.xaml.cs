@@ -62,13 +62,13 @@ namespace CalvoNo
                 {
                     await System.Threading.Tasks.Task.Delay(800);
                     Snap((FrameworkElement)w.Content, Path.Combine(shots, "dark-main.png"));
-                    w.DebugShowSettings(true);
+                    w.ShowSettings(true);
                     await System.Threading.Tasks.Task.Delay(600);
                     Snap((FrameworkElement)w.Content, Path.Combine(shots, "dark-settings.png"));
                     ApplyTheme("light");
                     await System.Threading.Tasks.Task.Delay(300);
                     Snap((FrameworkElement)w.Content, Path.Combine(shots, "light-settings.png"));
-                    w.DebugShowSettings(false);
+                    w.ShowSettings(false);
                     await System.Threading.Tasks.Task.Delay(600);
                     Snap((FrameworkElement)w.Content, Path.Combine(shots, "light-main.png"));
                     var tm = new TrayMenu();

@@ -174,11 +174,11 @@ namespace CalvoNo
             _settings.Save();
         }
 
-        private void Settings_Click(object sender, RoutedEventArgs e) => DebugShowSettings(true);
-        private void Back_Click(object sender, RoutedEventArgs e) => DebugShowSettings(false);
+        private void Settings_Click(object sender, RoutedEventArgs e) => ShowSettings(true);
+        private void Back_Click(object sender, RoutedEventArgs e) => ShowSettings(false);
 
         /// <summary>Переключает окно между главным видом и настройками.</summary>
-        public void DebugShowSettings(bool show)
+        public void ShowSettings(bool show)
         {
             MainView.Visibility = show ? Visibility.Collapsed : Visibility.Visible;
             SettingsView.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
@@ -202,7 +202,7 @@ namespace CalvoNo
             menu.SetStatus(Running, _busy != null, StatusText.Text, LicenseActive);
             menu.OpenRequested += ShowFromTray;
             menu.ToggleRequested += Toggle;
-            menu.SettingsRequested += () => { ShowFromTray(); DebugShowSettings(true); };
+            menu.SettingsRequested += () => { ShowFromTray(); ShowSettings(true); };
             menu.ExitRequested += Exit;
             menu.ShowAt(Forms.Cursor.Position);
         }
