@@ -163,7 +163,7 @@ namespace CalvoNo
             if (!autoStart) win.Show();
         }
 
-        static void Snap(System.Windows.FrameworkElement el, string file)
+        static void Snap(FrameworkElement el, string file)
         {
             // 192 DPI is twice the WPF base of 96, so a 400×300 element becomes an 800×600 PNG.
             var rtb = new System.Windows.Media.Imaging.RenderTargetBitmap((int)(el.ActualWidth * 2), (int)(el.ActualHeight * 2), 192, 192, System.Windows.Media.PixelFormats.Pbgra32);

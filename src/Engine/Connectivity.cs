@@ -30,10 +30,10 @@ namespace CalvoNo.Engine
         static Connectivity()
         {
             // TLS 1.2/1.3 — старые .NET по умолчанию на SSL3/TLS1.0.
-            System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
             // These ServicePointManager settings are global and also apply to every other
             // HttpWebRequest in the process.
-            System.Net.ServicePointManager.DefaultConnectionLimit = 32;
+            ServicePointManager.DefaultConnectionLimit = 32;
         }
 
         /// <returns>Сколько целей открылось.</returns>

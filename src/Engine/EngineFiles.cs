@@ -36,7 +36,7 @@ namespace CalvoNo.Engine
 
                 // The resource is copied into memory once, so it can be hashed and then read again
                 // by ZipArchive from position 0.
-                var buffer = new System.IO.MemoryStream();
+                var buffer = new MemoryStream();
                 stream.CopyTo(buffer);
                 string hash;
                 using (var sha = SHA256.Create())
